@@ -12,7 +12,7 @@ namespace Westwind.WebConnection
         /// <summary>
         /// The original StackTrace that's not captured by .NET or COM
         /// </summary>
-        private   string StackTrace { get; set; }
+        public override string StackTrace { get; }
 
         
         /// <summary>
@@ -30,9 +30,6 @@ namespace Westwind.WebConnection
             // here so the caller's original source travels with the wrapper across the COM
             // boundary.
             Source = source;
-            // This sets the private property declared above, which hides the inherited StackTrace;
-            // code reading StackTrace through an Exception reference still gets the base value,
-            // not this string.
             this.StackTrace = stackTrace;
         }
     }

@@ -247,8 +247,8 @@ namespace Westwind.WebConnection
             // Deal with Universal Date - Convert to Loca Time
             if (res.Value is DateTime)
                 res.Value = ((DateTime) res.Value).ToLocalTime();
-            else
-                res.Type = this.TypeToFoxType(res.Value.GetType());
+
+            res.Type = this.TypeToFoxType(res.Value.GetType());
 
             return res;
         }
