@@ -88,6 +88,13 @@ public class SftpFtpClient : IDisposable
             {
                 authMethods.Add(new PasswordAuthenticationMethod(username, password));
             }
+            // A host given as "name:port" overrides the port argument
+            if (host.Contains(":"))
+            {
+                var hostParts = host.Split(':');
+                host = hostParts[0];
+                int.TryParse(hostParts[1], out port);
+            }
             var ci = default(Renci.SshNet.ConnectionInfo);
             // Either direct or through an HTTP proxy
             if (string.IsNullOrEmpty(ProxyName))
@@ -96,14 +103,17 @@ public class SftpFtpClient : IDisposable
             }
             else
             {
+                // "host", "host:port" or "http://host:port"
                 string proxyName = ProxyName;
                 // Used when ProxyName carries no port part; the default proxy port is 8080.
                 int proxyPort = 8080;            
-                var proxyParts = ProxyName.Split(':');            
-                if(proxyParts.Length > 2)
+                if (proxyName.StartsWith("http://", StringComparison.OrdinalIgnoreCase))
+                    proxyName = proxyName.Substring(7);
+                var proxyParts = proxyName.Split(':');            
+                if(proxyParts.Length > 1)
                 {                
-                    proxyName = proxyParts[0] + ":" + proxyParts[1];
-                    int.TryParse(proxyParts[2],out proxyPort);                
+                    proxyName = proxyParts[0];
+                    int.TryParse(proxyParts[1],out proxyPort);                
                 }
                 ci = new ConnectionInfo(host, port, username, ProxyTypes.Http,
                     proxyName, proxyPort,
@@ -112,9 +122,6 @@ public class SftpFtpClient : IDisposable
             }
             
 
-            // The client is stored before Connect() runs, so if the connection fails the failed
-            // instance stays assigned and later Connect() calls return it instead of retrying.
-            // Call Close() to clear it.
             this.SftpClient = new SftpClient(ci);
             // Timeout is in seconds, so the default of 20 gives a 20 second operation timeout.
             SftpClient.OperationTimeout = TimeSpan.FromSeconds(Timeout);
@@ -124,6 +131,9 @@ public class SftpFtpClient : IDisposable
         }
         catch (Exception ex)
         {
+            // A client that failed to connect is not kept, so the next Connect tries again.
+            this.SftpClient?.Dispose();
+            this.SftpClient = null;
             this.ErrorMessage = ex.Message;
             return null;
         }
@@ -188,10 +198,12 @@ public class SftpFtpClient : IDisposable
     {
         try
         {
-            // Connect returns null on failure, so the null check that the download path has isn't
-            // done here.
             using (var client = this.Connect(host, port, username, password))
             {
+                // Connect has set ErrorMessage to the connection error
+                if (client == null)
+                    return false;
+
                 using (var fs = File.OpenRead(localFilename))
                 {
                     client.UploadFile(fs, remoteFilename);
@@ -202,6 +214,7 @@ public class SftpFtpClient : IDisposable
         catch (Exception exc)
         {
             this.ErrorMessage = exc.Message;
+            this.Close();
             return false;
         }
 

@@ -123,14 +123,17 @@ namespace Westwind.WebConnection
                     conInfo = new ConnectionInfo(server, port, username, authMethodArray.ToArray());
                 else
                 {
+                    // "host", "host:port" or "http://host:port"; the port defaults to 8080
                     string proxyName = ProxyName;
                     int proxyPort = 8080;
 
-                    var parts = ProxyName.Split(':');
-                    if (parts.Length > 2)
+                    if (proxyName.StartsWith("http://", StringComparison.OrdinalIgnoreCase))
+                        proxyName = proxyName.Substring(7);
+                    var parts = proxyName.Split(':');
+                    if (parts.Length > 1)
                     {
-                        proxyName = parts[0] + ":" + parts[1];
-                        int.TryParse(parts[2], out proxyPort);
+                        proxyName = parts[0];
+                        int.TryParse(parts[1], out proxyPort);
                     }
                     conInfo = new ConnectionInfo(
                         server, port, username,
@@ -156,10 +159,11 @@ namespace Westwind.WebConnection
             }
             catch (Exception ex)
             {
-                // This logs the Hostname and Port properties, not the server and port that were
-                // actually tried, which can differ when arguments or "host:port" were given.
-                Log("Connection to " + this.Hostname + ":" + this.Port + " failed: " + ex.ToString());
+                Log("Connection to " + server + ":" + port + " failed: " + ex.ToString());
 
+                // A client that failed to connect is not kept, so the next Connect tries again.
+                SftpClient?.Dispose();
+                SftpClient = null;
                 ErrorMessage = ex.Message;
                 // Callers check for null and read ErrorMessage; no exception escapes Connect.
                 return null;
@@ -255,10 +259,12 @@ namespace Westwind.WebConnection
             string host, int port = 22, string username = null, string password = null)        {
             try
             {                 
-                // Unlike DownloadFileSimple, a failed Connect is not checked here, so a null
-                // client throws inside the try and is reported through ErrorMessage.
                 using (var client = Connect(host, port, username, password))
                 {
+                    // Connect has set ErrorMessage to the connection error
+                    if (client == null)
+                        return false;
+
                     using (FileStream fs = File.OpenRead(localFilename))
                     {
                         client.UploadFile(fs, remoteFilename);
@@ -269,9 +275,8 @@ namespace Westwind.WebConnection
             }
             catch (Exception ex)
             {
-                // The catch does not call Close, so after a failure the connection stays open and
-                // SftpClient stays set.
                 ErrorMessage = ex.Message;
+                Close();
                 return false;
             }
 
@@ -495,8 +500,7 @@ namespace Westwind.WebConnection
             }
             catch (Exception ex)
             {
-                // This message says "Delete file failed" although the call being made is Exists.
-                Log("Delete file failed: " + remoteFilename + " - " + ex.Message);
+                Log("Exists check failed: " + remoteFilename + " - " + ex.Message);
                 ErrorMessage = ex.Message;
                 return false;
             }            
