@@ -35,7 +35,8 @@ class Program
         using (var sftp = new wwSftpFtpClient
         {
             Hostname = Setting("SFTP_HOST"), Port = int.Parse(Setting("SFTP_PORT")),
-            Username = Setting("SFTP_USER"), Password = Setting("SFTP_PASSWORD")
+            Username = Setting("SFTP_USER"), Password = Setting("SFTP_PASSWORD"),
+            HostKeyFingerprint = Setting("SFTP_HOST_KEY")
         })
         {
             string back = Path.Combine(Path.GetTempPath(), name + ".sftp");

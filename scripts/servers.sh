@@ -37,6 +37,7 @@ $SUDO usermod -d "$dir/home" "$SFTP_USER"
 $SUDO chown "$SFTP_USER" "$dir/home"
 echo "$SFTP_USER:$SFTP_PASSWORD" | $SUDO chpasswd
 ssh-keygen -q -t rsa -N '' -f "$dir/host_key"
+export SFTP_HOST_KEY=$(ssh-keygen -l -f "$dir/host_key.pub" | cut -d' ' -f2)
 ssh-keygen -q -t rsa -m PEM -N '' -f "$SFTP_KEY"
 ssh-keygen -q -t rsa -m PEM -N "$SFTP_KEY_PASSWORD" -f "$SFTP_KEY_ENCRYPTED"
 cat "$SFTP_KEY.pub" "$SFTP_KEY_ENCRYPTED.pub" > "$dir/authorized_keys"

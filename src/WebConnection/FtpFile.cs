@@ -12,10 +12,7 @@ namespace Westwind.WebConnection
         public string Name { get; set; }
 
 
-        /// <summary>
-        /// Sizes are stored as int, which limits them to under 2 GB.
-        /// </summary>
-        public int Length { get; set; }
+        public long Length { get; set; }
 
 
         public DateTime LastWriteTime { get; set; }

@@ -23,6 +23,12 @@ public class SftpFtpClient : IDisposable
     public string ProxyPassword { get; set; }
     public string ProxyUsername { get; set; }
 
+    /// <summary>
+    /// SHA256 fingerprint of the server's host key as ssh-keygen -l shows it ("SHA256:...").
+    /// Connect refuses a server whose host key does not match it.
+    /// </summary>
+    public string HostKeyFingerprint { get; set; }
+
     public int Timeout { get; set; } = 20;
     public int BufferSize { get; set; } = 80000;
     
@@ -123,6 +129,7 @@ public class SftpFtpClient : IDisposable
             
 
             this.SftpClient = new SftpClient(ci);
+            SftpClient.HostKeyReceived += (sender, e) => e.CanTrust = e.FingerPrintSHA256 == HostKeyFingerprint?.Replace("SHA256:", "");
             // Timeout is in seconds, so the default of 20 gives a 20 second operation timeout.
             SftpClient.OperationTimeout = TimeSpan.FromSeconds(Timeout);
             SftpClient.BufferSize = (uint) BufferSize;
@@ -173,12 +180,13 @@ public class SftpFtpClient : IDisposable
                     return false;
                 }
 
-                // Deletes any existing local file first, so a shorter download doesn't leave stale
-                // bytes at the end from OpenWrite.
-                File.Delete(localFilename);
-                using (var fs = File.OpenWrite(localFilename))
+                // Deletes any existing local file once the remote file is open, so a shorter
+                // download doesn't leave stale bytes at the end from OpenWrite.
+                using (var ms = this.SftpClient.OpenRead(remoteFilename))
                 {
-                    this.SftpClient.DownloadFile(remoteFilename, fs);
+                    File.Delete(localFilename);
+                    using (var fs = File.OpenWrite(localFilename))
+                        ms.CopyTo(fs);
                 }
                 this.Close();
             }
@@ -194,7 +202,7 @@ public class SftpFtpClient : IDisposable
     }
 
     public bool UploadFileSimple(string localFilename, string remoteFilename,
-                                   string host, int port = 22, string username = null, string password = null)
+                                   string host, int port = 0, string username = null, string password = null)
     {
         try
         {
@@ -232,12 +240,11 @@ public class SftpFtpClient : IDisposable
             buffer = new byte[this.BufferSize];
 
             // Needs an open connection from Connect(); this method doesn't connect on its own.
-            File.Delete(localFilename);
-
-            using (var fs = File.OpenWrite(localFilename))
+            int ReadCount = 0;
+            using (var ms = SftpClient.OpenRead(remoteFilename))
             {
-                int ReadCount = 0;
-                using (var ms = SftpClient.OpenRead(remoteFilename))
+                File.Delete(localFilename);
+                using (var fs = File.OpenWrite(localFilename))
                 {
                     // The total size is cast to int for the callback, so files of 2 GB or more
                     // overflow that argument.
@@ -355,7 +362,7 @@ public class SftpFtpClient : IDisposable
                     FullName = file.FullName,
                     Name = file.Name,
                     FileAttribute = fileAttr,
-                    Length = Convert.ToInt32(file.Length),
+                    Length = file.Length,
                     LastWriteTime = file.LastWriteTime,
                     IsDirectory = file.IsDirectory,      
                                     });
@@ -450,13 +457,13 @@ public class SftpFtpClient : IDisposable
 
 
 /// <summary>
-/// Flat listing entry filled in by ListFiles, with the length limited to int.
+/// Flat listing entry filled in by ListFiles.
 /// </summary>
 public class SftpFile
 {
     public string FullName { get; set; }
     public string Name { get; set; }
-    public int Length { get; set; }
+    public long Length { get; set; }
 
     public DateTime LastWriteTime { get; set; }
     public int FileAttribute { get; set; }

@@ -37,6 +37,12 @@ namespace Westwind.WebConnection
 
         public string ProxyUsername { get; set; }
 
+        /// <summary>
+        /// SHA256 fingerprint of the server's host key as ssh-keygen -l shows it ("SHA256:...").
+        /// Connect refuses a server whose host key does not match it.
+        /// </summary>
+        public string HostKeyFingerprint { get; set; }
+
         public int Timeout { get; set; } = 20;
 
         public string ErrorMessage { get; set; }
@@ -146,6 +152,7 @@ namespace Westwind.WebConnection
                 }
 
                 SftpClient = new SftpClient(conInfo);
+                SftpClient.HostKeyReceived += (sender, e) => e.CanTrust = e.FingerPrintSHA256 == HostKeyFingerprint?.Replace("SHA256:", "");
                 // Timeout is in seconds; the default of 20 gives a 20-second operation timeout.
                 SftpClient.OperationTimeout = TimeSpan.FromSeconds(Timeout);
                 // The cast to uint turns a negative BufferSize into a very large value.
@@ -222,13 +229,14 @@ namespace Westwind.WebConnection
                         return false;
                     }
 
-                    // The existing local file is deleted first because OpenWrite does not
-                    // truncate, and a shorter download would otherwise leave old bytes at the end.
-                    // File.Delete does not throw when the file is missing.
-                    File.Delete(localFilename);
-                    using (FileStream fs = File.OpenWrite(localFilename))
+                    // The existing local file is deleted once the remote file is open, because
+                    // OpenWrite does not truncate, and a shorter download would otherwise leave
+                    // old bytes at the end. File.Delete does not throw when the file is missing.
+                    using (var sftpStream = SftpClient.OpenRead(remoteFilename))
                     {
-                        SftpClient.DownloadFile(remoteFilename, fs);
+                        File.Delete(localFilename);
+                        using (FileStream fs = File.OpenWrite(localFilename))
+                            sftpStream.CopyTo(fs);
                     }
                     Close();
                 }
@@ -256,7 +264,7 @@ namespace Westwind.WebConnection
         /// <param name="password"></param>
         /// <returns></returns>
         public bool UploadFileSimple(string localFilename, string remoteFilename,
-            string host, int port = 22, string username = null, string password = null)        {
+            string host, int port = 0, string username = null, string password = null)        {
             try
             {                 
                 using (var client = Connect(host, port, username, password))
@@ -299,11 +307,11 @@ namespace Westwind.WebConnection
                 byte[] buf = new byte[BufferSize];
                 Log("Downloading " + remoteFilename + " to " +  localFilename);
 
-                File.Delete(localFilename);
-                using (FileStream fs = File.OpenWrite(localFilename))
+                int readBytes = 0;
+                using (var sftpStream = SftpClient.OpenRead(remoteFilename))
                 {
-                    int readBytes = 0;
-                    using (var sftpStream = SftpClient.OpenRead(remoteFilename))
+                    File.Delete(localFilename);
+                    using (FileStream fs = File.OpenWrite(localFilename))
                     {                        
                         var totalBytes = sftpStream.Length;
 
@@ -445,9 +453,7 @@ namespace Westwind.WebConnection
 
                 foreach (var file in files)
                 {
-                    // Convert.ToInt32 throws OverflowException for files of 2 GB or more, and then
-                    // the whole listing returns null.
-                    fileList.Add(new FtpFile() {FullName= file.FullName, Name=file.Name, Length= Convert.ToInt32(file.Length), LastWriteTime=file.LastWriteTime, IsDirectory= file.IsDirectory});
+                    fileList.Add(new FtpFile() {FullName= file.FullName, Name=file.Name, Length= file.Length, LastWriteTime=file.LastWriteTime, IsDirectory= file.IsDirectory});
                 }
 
                 return fileList.ToArray();

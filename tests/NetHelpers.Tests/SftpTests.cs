@@ -66,6 +66,7 @@ namespace NetHelpers.Tests
             sftp.Port = Port;
             sftp.Username = User;
             sftp.Password = Password;
+            sftp.HostKeyFingerprint = Settings.Get("SFTP_HOST_KEY");
             return sftp;
         }
 
@@ -81,6 +82,11 @@ namespace NetHelpers.Tests
                 var entry = files.Single(f => f.Name == name);
                 Assert.Equal(data.Length, entry.Length);
                 Assert.False(entry.IsDirectory);
+                using (var stream = sftp.SftpClient.OpenWrite("big-" + name))
+                    stream.SetLength(3L << 30);
+                files = sftp.ListFiles("");
+                Assert.Equal(3L << 30, files.Single(f => f.Name == "big-" + name).Length);
+                Assert.True(sftp.DeleteFile("big-" + name), sftp.ErrorMessage);
                 if (sftp is wwSftpFtpClient)
                 {
                     Assert.True(sftp.Exists(name));
@@ -130,6 +136,9 @@ namespace NetHelpers.Tests
             dynamic sftp = NewClient(type);
             Assert.Null(sftp.Connect(Host, DeadPort));
             Assert.Contains("refused", sftp.ErrorMessage);
+            sftp.HostKeyFingerprint = "SHA256:" + Convert.ToBase64String(new byte[32]).TrimEnd('=');
+            Assert.Null(sftp.Connect(Host + ":" + Port));
+            sftp.HostKeyFingerprint = Settings.Get("SFTP_HOST_KEY");
             Assert.True(sftp.Connect(Host + ":" + Port).IsConnected, sftp.ErrorMessage);
             sftp.Close();
 
