@@ -261,11 +261,11 @@ namespace Westwind.WebConnection
             {
                 result = "C";
             }
-            else if (type == typeof(int) || type == typeof(short) || type == typeof(int))
+            else if (type == typeof(int) || type == typeof(short))
             {
                 result = "I";
             }
-            else if (type == typeof(long) || type == typeof(long))
+            else if (type == typeof(long))
             {
                 // Json.NET reads integer literals as long, so most JSON integers map to "Y", not
                 // "I". Decimal also maps to "Y".
