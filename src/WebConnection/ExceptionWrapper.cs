@@ -23,7 +23,7 @@ namespace Westwind.WebConnection
         /// <param name="stackTrace">Exception.StackTrace</param>
         /// <param name="source">Exception.Source</param>
         /// <param name="innerException">Exception.InnerException</param>
-        public ExceptionWrapper(string @message, string stackTrace, string source, Exception @innerException = null) : 
+        public ExceptionWrapper(string message, string stackTrace, string source, Exception innerException = null) : 
             base(message, innerException)
         {            
             // The base Exception only takes message and inner exception, so Source is assigned
