@@ -101,7 +101,7 @@ public class SftpFtpClient : IDisposable
                 host = hostParts[0];
                 int.TryParse(hostParts[1], out port);
             }
-            var ci = default(Renci.SshNet.ConnectionInfo);
+            ConnectionInfo ci;
             // Either direct or through an HTTP proxy
             if (string.IsNullOrEmpty(ProxyName))
             {
@@ -292,7 +292,7 @@ public class SftpFtpClient : IDisposable
         try
         {
             int count = 0;
-            byte[] buffer = buffer = new byte[this.BufferSize];
+            byte[] buffer = new byte[this.BufferSize];
             int uploaded = 0;
             using (var fs = File.OpenRead(localFilename))
             {
