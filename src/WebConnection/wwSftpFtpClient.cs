@@ -9,7 +9,7 @@ using Renci.SshNet.Sftp;
 namespace Westwind.WebConnection
 {
     /// <summary>
-    /// Implements SFTP ableiity using SSH.net
+    /// Implements SFTP ability using SSH.NET
     /// </summary>
     /// <remarks>
     /// 
